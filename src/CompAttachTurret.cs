@@ -90,9 +90,9 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 
 	private int _lastAttackTargetTick;
 
-	private float _cachedSqrtInited;
+	private float _cachedSquaredRange;
 
-	private bool cacheSqrtInited = false;
+	private bool _squaredRangeCached = false;
 
 	/// <summary>
 	/// Game tick before which CanFire stays false. FireComplete sets it when a cast finishes.
@@ -261,16 +261,16 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 	/// <summary>
 	/// Squares the verb range once, the first time a verb exists, and never refreshes it.
 	/// </summary>
-	public float GetCachedSqrtRange
+	public float CachedSquaredRange
 	{
 		get
 		{
-			if (!cacheSqrtInited && AttackVerb != null)
+			if (!_squaredRangeCached && AttackVerb != null)
 			{
-				_cachedSqrtInited = AttackVerb.EffectiveRange * AttackVerb.EffectiveRange;
-				cacheSqrtInited = true;
+				_cachedSquaredRange = AttackVerb.EffectiveRange * AttackVerb.EffectiveRange;
+				_squaredRangeCached = true;
 			}
-			return _cachedSqrtInited;
+			return _cachedSquaredRange;
 		}
 	}
 
