@@ -22,7 +22,6 @@ public static class Verb_TryCastNextBurstShot_Patch
 	{
 		if (__instance.caster == null ||
 			__instance.caster is not ThingWithComps caster ||
-			caster is not CompAttachTurret.IHasCompAttachTurret ||
 			caster is not CompAttachTurret.IHasCompAttachTurret hasCompAttachTurret)
 		{
 			return;
@@ -52,7 +51,6 @@ public static class Verb_TryCastNextBurstShot_Patch
 	{
 		if (__instance.caster == null ||
 			__instance.caster is not ThingWithComps caster ||
-			caster is not CompAttachTurret.IHasCompAttachTurret ||
 			caster is not CompAttachTurret.IHasCompAttachTurret hasCompAttachTurret)
 		{
 			return;
