@@ -244,7 +244,7 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 		return targetingParameters;
 	}
 
-	public CompProperties_AttachTurret Props => (CompProperties_AttachTurret)base.props;
+	public CompProperties_AttachTurret Props => (CompProperties_AttachTurret)props;
 
 	public LocalTargetInfo CurTarget
 	{
@@ -319,13 +319,13 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 		{
 			return false;
 		}
-		bool flag = true;
+		bool inRange = true;
 		if (!skipRange)
 		{
 			float effectiveRange = AttackVerb.EffectiveRange;
-			flag = parent.Position.DistanceToSquared(target.Cell) <= effectiveRange * effectiveRange;
+			inRange = parent.Position.DistanceToSquared(target.Cell) <= effectiveRange * effectiveRange;
 		}
-		return (target.IsValid && !target.ThingDestroyed && !target.ThingDiscarded && flag) ? true : false;
+		return target.IsValid && !target.ThingDestroyed && !target.ThingDiscarded && inRange;
 	}
 
 	/// <summary>
@@ -349,7 +349,7 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 	/// </summary>
 	private void Fire(LocalTargetInfo target)
 	{
-		if (!(parent is IHasCompAttachTurret hasCompAttachTurret))
+		if (parent is not IHasCompAttachTurret)
 		{
 			return;
 		}
@@ -415,7 +415,7 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 		else if (Props.randomIdleRotating && RotatingComplete() && !(_nextIdleRotationTick > Find.TickManager.TicksGame))
 		{
 			// Swings 55 to 130 degrees to a random side, then waits 180 to 300 ticks.
-			TargetRotation = CurRotation + ((Rand.Chance(0.5f)) ? UnityEngine.Random.Range(-130f, -55f) : UnityEngine.Random.Range(55f, 130f));
+			TargetRotation = CurRotation + (Rand.Chance(0.5f) ? UnityEngine.Random.Range(-130f, -55f) : UnityEngine.Random.Range(55f, 130f));
 			_nextIdleRotationTick = Find.TickManager.TicksGame + Rand.Range(180, 300);
 		}
 		// Searching only on every 10th tick of the parent's hash interval limits the cost of
@@ -437,10 +437,10 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 		{
 			return;
 		}
-		LocalTargetInfo localTargetInfo = AttackTargetFinder.BestShootTargetFromCurrentPosition(this, TargetScanFlags.NeedThreat | TargetScanFlags.NeedAutoTargetable)?.Thing;
-		if (localTargetInfo.IsValid)
+		LocalTargetInfo target = AttackTargetFinder.BestShootTargetFromCurrentPosition(this, TargetScanFlags.NeedThreat | TargetScanFlags.NeedAutoTargetable)?.Thing;
+		if (target.IsValid)
 		{
-			CurTarget = localTargetInfo;
+			CurTarget = target;
 		}
 	}
 
@@ -508,7 +508,7 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 		};
 		if (Prefs.DevMode)
 		{
-			Command_Action debugCommand = new Command_Action
+			yield return new Command_Action
 			{
 				defaultLabel = $"Debug: {CanFire}",
 				defaultDesc = $"Target: {_curTarget}\n" +
@@ -521,7 +521,6 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 
 				}
 			};
-			yield return debugCommand;
 		}
 	}
 
@@ -534,7 +533,7 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 		List<Verb> allVerbs = _mainWeapon.TryGetComp<CompEquippable>().AllVerbs;
 		for (int i = 0; i < allVerbs.Count; i++)
 		{
-			allVerbs[i].caster = base.parent;
+			allVerbs[i].caster = parent;
 		}
 	}
 
@@ -589,9 +588,7 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 		if (CurTarget.IsValid)
 		{
 			GenDraw.DrawTargetHighlight(CurTarget.Cell);
-			Vector3 vector = GetRenderingPos;
-			Vector3 vector2 = CurTarget.Cell.ToVector3();
-			GenDraw.DrawLineBetween(vector, vector2, SimpleColor.Red, 0.2f);
+			GenDraw.DrawLineBetween(GetRenderingPos, CurTarget.Cell.ToVector3(), SimpleColor.Red, 0.2f);
 		}
 	}
 
@@ -624,7 +621,7 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 	/// </summary>
 	private void MakeWeapon()
 	{
-		if (_mainWeapon != null && !ThingUtility.DestroyedOrNull(_mainWeapon))
+		if (_mainWeapon != null && !_mainWeapon.DestroyedOrNull())
 		{
 			return;
 		}
