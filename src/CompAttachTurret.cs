@@ -306,7 +306,7 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 			return CurRotation;
 		}
 		Vector3 normalized = (CurTarget.Cell.ToVector3Shifted() - parent.DrawPos).normalized;
-		return Mathf.Atan2(normalized.x, normalized.z) * 57.29578f;
+		return Mathf.Atan2(normalized.x, normalized.z) * Mathf.Rad2Deg;
 	}
 
 	/// <summary>
