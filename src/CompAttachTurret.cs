@@ -606,7 +606,7 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 		// After loading, a missing or destroyed weapon is rebuilt; PostSpawnSetup then reassigns
 		// its verbs.
 		if (Scribe.mode == LoadSaveMode.PostLoadInit &&
-			(_mainWeapon == null || _mainWeapon.DestroyedOrNull()))
+			_mainWeapon.DestroyedOrNull())
 		{
 			MakeWeapon();
 		}
@@ -621,7 +621,7 @@ public class CompAttachTurret : ThingComp, IAttackTargetSearcher
 	/// </summary>
 	private void MakeWeapon()
 	{
-		if (_mainWeapon != null && !_mainWeapon.DestroyedOrNull())
+		if (!_mainWeapon.DestroyedOrNull())
 		{
 			return;
 		}

@@ -20,8 +20,7 @@ public static class Verb_TryCastNextBurstShot_Patch
 	[HarmonyPrefix]
 	public static void Prefix(Verb __instance)
 	{
-		if (__instance.caster == null ||
-			__instance.caster is not ThingWithComps caster ||
+		if (__instance.caster is not ThingWithComps caster ||
 			caster is not CompAttachTurret.IHasCompAttachTurret hasCompAttachTurret)
 		{
 			return;
@@ -49,8 +48,7 @@ public static class Verb_TryCastNextBurstShot_Patch
 	[HarmonyPostfix]
 	public static void Postfix(Verb __instance)
 	{
-		if (__instance.caster == null ||
-			__instance.caster is not ThingWithComps caster ||
+		if (__instance.caster is not ThingWithComps caster ||
 			caster is not CompAttachTurret.IHasCompAttachTurret hasCompAttachTurret)
 		{
 			return;
